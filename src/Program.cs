@@ -55,10 +55,10 @@ See 'yak help <command>' to read about a specific subcommand.
 
         static int Main(string[] args)
         {
-            // Options-first parsing stops matching options at the command word, so only a --debug
-            // placed before it is read here; later arguments are left in <args>.
-            var arguments = new Docopt().Apply(usage, args, true, $"Yak {Version}", true);
-            Debug = arguments["--debug"].IsTrue;
+            // Options-first parsing stops matching options at the command word, so a --debug
+            // placed after it is left in <args> and is looked for there too.
+            var arguments = new Docopt().Apply(usage, args, true, $"Yak {Version}", true, exit: true);
+            Debug = arguments["--debug"].IsTrue || args.Contains("--debug");
             // Strips --debug wherever it appears, so command usage strings need not declare it;
             // the first element stays the command name, which each command's own usage line
             // expects.

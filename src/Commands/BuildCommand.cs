@@ -19,6 +19,8 @@ using System.Text;
 
 namespace Yak.Cli.Commands
 {
+  using Version = System.Version;
+
   [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
   class BuildCommand : ICommand
   {
@@ -44,7 +46,7 @@ Options:
 
     public int Execute(string[] args)
     {
-      var arguments = new Docopt().Apply(usage, args, true, help: false);
+      var arguments = new Docopt().Apply(usage, args, help: true, version: null, exit: true);
 
       string directory = Directory.GetCurrentDirectory();
 

@@ -1,17 +1,17 @@
 namespace Yak.Inspectors
 {
     /// <summary>
-    /// An inspector that finds no manifest
+    /// An inspector that finds nothing
     /// </summary>
     public class DummyInspector : IInspector
     {
         /// <summary>
-        /// Returns no manifest
+        /// Returns no inspection result
         /// </summary>
         /// <returns>Always null</returns>
-        public Manifest Inspect()
+        public InspectionInfo Inspect()
         {
-            // Callers must handle a null manifest here; this inspector never produces one, so any
+            // Callers must handle a null result here; this inspector never produces one, so any
             // dereference without a check fails.
             return null;
         }
