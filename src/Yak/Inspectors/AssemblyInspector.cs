@@ -107,6 +107,8 @@ namespace Yak.Inspectors
     protected string BaseTypeName(TypeDefinition type)
     {
       var handle = type.BaseType;
+      if (handle.IsNil)
+        return null;
       if (handle.Kind == HandleKind.TypeReference)
         return Metadata.GetString(Metadata.GetTypeReference((TypeReferenceHandle)handle).Name);
       if (handle.Kind == HandleKind.TypeDefinition)
