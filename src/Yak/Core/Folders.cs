@@ -8,6 +8,6 @@ namespace Yak.Core
     public static string DefaultMachinePackageFolder => PackageFolder(Environment.SpecialFolder.CommonApplicationData);
 
     static string PackageFolder(Environment.SpecialFolder root) =>
-      Path.Combine(Environment.GetFolderPath(root), "yak", "packages", $"{RhinoBuildConstants.MAJOR_VERSION}.0");
+      Path.Combine(Environment.GetFolderPath(root, Environment.SpecialFolderOption.DoNotVerify), "yak", "packages", $"{RhinoBuildConstants.MAJOR_VERSION}.0");
   }
 }
