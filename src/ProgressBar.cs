@@ -9,11 +9,11 @@ namespace Yak.Cli
     {
       if (Console.IsOutputRedirected)
         return;
-      var text = $"{Math.Clamp(value, 0, 1):P0}";
       lock (this)
       {
-        Console.Write(new string('\b', _shown.Length) + text.PadRight(_shown.Length));
-        _shown = text.PadRight(_shown.Length);
+        var text = $"{Math.Clamp(value, 0, 1):P0}".PadRight(_shown.Length);
+        Console.Write(new string('\b', _shown.Length) + text);
+        _shown = text;
       }
     }
 

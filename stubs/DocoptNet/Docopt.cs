@@ -394,13 +394,7 @@ namespace DocoptNet
         if (token.StartsWith("--"))
         {
           var name = token.Split('=')[0];
-          var option = _options.FirstOrDefault(o => o.Long == name);
-          if (option == null)
-          {
-            option = new Option(null, name, token.Contains('=') ? 1 : 0);
-            _options.Add(option);
-          }
-          return option;
+          return _options.FirstOrDefault(o => o.Long == name) ?? AddOption(new Option(null, name, token.Contains('=') ? 1 : 0));
         }
         if (token.StartsWith("-") && token != "-")
         {
