@@ -84,7 +84,16 @@ $@"Usage: yak search [options] [<query>]
           }
           else
           {
-            IEnumerable<Version> versions = await yak.Version.GetAll(result.Name);
+            IEnumerable<Version> versions;
+            try
+            {
+              versions = await yak.Version.GetAll(result.Name);
+            }
+            catch (ApiException e)
+            {
+              Log.Error(e.Message);
+              return 1;
+            }
             if (!pre)
               versions = versions.Where(x => !x.Prerelease);
 

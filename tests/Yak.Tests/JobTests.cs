@@ -102,6 +102,30 @@ namespace Yak.Tests
       Assert.Contains("SamplePlugIn (1.3.0, 1.2.3)", releases);
       Assert.DoesNotContain("Sample-Gha", releases);
       Assert.Contains("Sample-Gha (2.0.0-beta)", Yak(home, "search", "gha", "--prerelease", "--source", _f.Source).Out);
+
+      // A server that lists a package but fails its versions request ends the search with code 1.
+      var port = YakFixture.FreePort();
+      using (var failing = new System.Net.HttpListener())
+      {
+        failing.Prefixes.Add($"http://127.0.0.1:{port}/");
+        failing.Start();
+        Task.Run(async () =>
+        {
+          while (true)
+          {
+            var context = await failing.GetContextAsync();
+            var listing = context.Request.Url.AbsolutePath == "/packages";
+            context.Response.StatusCode = listing ? 200 : 500;
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(
+              listing ? "[{\"name\":\"Ghost\",\"version\":\"1.0.0\"}]" : "{\"message\":\"versions unavailable\"}"));
+            context.Response.Close();
+          }
+        });
+        var failed = Yak(home, "search", "--all", "--source", $"http://127.0.0.1:{port}/");
+        Assert.Equal(1, failed.Code);
+        Assert.Contains("versions unavailable", failed.Err);
+      }
     }
 
     [Fact]

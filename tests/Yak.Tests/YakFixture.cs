@@ -142,7 +142,7 @@ namespace Yak.Tests
         }
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);
       listener.Start();
