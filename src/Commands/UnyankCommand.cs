@@ -35,13 +35,13 @@ $@"Usage: yak unyank [--source=URL] <package> <version>
           return 1;
         }
       }
-      return Yank(package, version, source).Result;
+      return Unyank(package, version, source).Result;
     }
 
     /// <summary>
-    /// The method name is Yank, but it calls Unyank and returns 0 only when the API call succeeds.
+    /// Restores one yanked version; returns 0 only when the API call succeeds.
     /// </summary>
-    async System.Threading.Tasks.Task<int> Yank(string name, string version, Uri source)
+    async System.Threading.Tasks.Task<int> Unyank(string name, string version, Uri source)
     {
       var client = new YakClient(Program._cli_product_info, source);
       client.Log = Log.Write;
