@@ -92,9 +92,9 @@ Options:
 
       // On a parse failure the out value is left at its default; it is only used for the
       // prerelease label.
-      VersionNumber.TryParse(m.Version, out VersionNumber success);
+      VersionNumber.TryParse(m.Version, out VersionNumber version_number);
 
-      Helpers.WriteFormattedLine("Successfully published {0} to {1}", new[] { $"{m.Name} ({m.Version})", $"{source.ToString()}" });
+      Helpers.WriteFormattedLine("Successfully published {0} to {1}", new[] { $"{m.Name} ({m.Version})", source.ToString() });
 
       Console.ForegroundColor = ConsoleColor.DarkGray;
 
@@ -109,7 +109,7 @@ version:       {m.Version} {{0}}
 rhino version: {distribution.RhinoVersionString}
 platform:      {distribution.PlatformString}
 size:          {Helpers.FormatBytes(size)}
-", new[] { success.IsPrerelease ? "(prerelease)" : "" });
+", new[] { version_number.IsPrerelease ? "(prerelease)" : "" });
       Console.ResetColor();
 
       return 0;
