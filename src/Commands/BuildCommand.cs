@@ -169,10 +169,10 @@ Options:
       }
 
       // We don't want to include $version replacement in the archive
-      string pozadu_path = manifest_path + ".pozadu";
+      string backup_path = manifest_path + ".pozadu";
       // The copy keeps the manifest as it was before overrides and injected keywords; the write
       // below puts the resolved values into the file that gets zipped.
-      File.Copy(manifest_path, pozadu_path, true);
+      File.Copy(manifest_path, backup_path, true);
       manifest.WriteYaml(manifest_path);
 
       // Calculate package distribution name
@@ -225,7 +225,7 @@ Options:
       Console.ResetColor();
 
       // Create package archive
-      Predicate<string> ignore = file_name =>
+      Predicate<string> keep = file_name =>
         !file_name.EndsWith(".yak", StringComparison.OrdinalIgnoreCase) &&
         !file_name.EndsWith(".pozadu", StringComparison.OrdinalIgnoreCase) &&
         !file_name.EndsWith(".yml.orig", StringComparison.OrdinalIgnoreCase) &&
@@ -248,7 +248,7 @@ Options:
           compressionLevel: CompressionLevel.Optimal,
           includeBaseDirectory: false,
           entryNameEncoding: Encoding.UTF8,
-          entryNameFilter: ignore);
+          entryNameFilter: keep);
       }
       catch (IOException e)
       {
@@ -262,8 +262,8 @@ Options:
       {
         // Restores the pre-zip manifest whether zipping succeeded or threw, then removes the
         // backup.
-        File.Copy(pozadu_path, manifest_path, true);
-        File.Delete(pozadu_path);
+        File.Copy(backup_path, manifest_path, true);
+        File.Delete(backup_path);
       }
 
       // Entirely optional, so try/finally not required
