@@ -64,8 +64,7 @@ See 'yak help <command>' to read about a specific subcommand.
             // expects.
             var cmdargs = args.Where(a => a != "--debug").ToArray();
 
-            AppDomain.CurrentDomain.UnhandledException +=
-                (Unhandler);
+            AppDomain.CurrentDomain.UnhandledException += Unhandler;
 
             var command_types = GetCommandTypes();
 

@@ -22,7 +22,7 @@ namespace Yak.Cli.Commands
 
     public int Execute(string[] args)
     {
-      var arguments = new Docopt().Apply(usage, args, help: true, version: null, exit: true);
+      new Docopt().Apply(usage, args, help: true, version: null, exit: true);
 
       string directory = Directory.GetCurrentDirectory();
 
